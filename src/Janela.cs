@@ -228,7 +228,7 @@ namespace DravaVex
 
         static string Dentro(string pastaBase, string rel)
         {
-            string raiz = Path.GetFullPath(pastaBase == "" ? "." : pastaBase).TrimEnd('\\', '/') + "\\";
+            string raiz = Path.GetFullPath(pastaBase == "" ? "." : pastaBase).TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
             string p = Path.GetFullPath(Path.Combine(pastaBase, rel));
             if (!p.StartsWith(raiz, StringComparison.OrdinalIgnoreCase))
                 throw new IOException("caminho fora da pasta do jogo: " + rel);
