@@ -17,7 +17,7 @@ namespace DravaVex.Stubs
     {
         readonly string site, pacotes = Path.Combine(Path.GetTempPath(), "dravavex-pacotes");
         readonly HttpListener http = new HttpListener();
-        string pacote; // zip do conteúdo atual
+        string pacote, launcher; // o zip e o launcher novo que o último manifesto nomeou
 
         public Servidor(string site, int porta)
         {
@@ -54,11 +54,9 @@ namespace DravaVex.Stubs
 
         void Atender(HttpListenerContext c, string rel)
         {
-            Dictionary<string, object> ajustes = Ajustes();
-            string launcher = Convert.ToString(((Dictionary<string, object>)ajustes["launcher"])["arquivo"]);
             if (rel == "manifesto.json.gz")
             {
-                byte[] json = Encoding.UTF8.GetBytes(new JavaScriptSerializer { MaxJsonLength = int.MaxValue }.Serialize(Manifesto(ajustes)));
+                byte[] json = Encoding.UTF8.GetBytes(new JavaScriptSerializer { MaxJsonLength = int.MaxValue }.Serialize(Manifesto()));
                 using (GZipStream gz = new GZipStream(c.Response.OutputStream, CompressionMode.Compress))
                     gz.Write(json, 0, json.Length);
             }
@@ -70,13 +68,9 @@ namespace DravaVex.Stubs
                 c.Response.StatusCode = 404;
         }
 
-        Dictionary<string, object> Ajustes()
+        Dictionary<string, object> Manifesto()
         {
-            return (Dictionary<string, object>)new JavaScriptSerializer().DeserializeObject(File.ReadAllText(Path.Combine(site, "servidor.json")));
-        }
-
-        Dictionary<string, object> Manifesto(Dictionary<string, object> ajustes)
-        {
+            Dictionary<string, object> ajustes = (Dictionary<string, object>)new JavaScriptSerializer().DeserializeObject(File.ReadAllText(Path.Combine(site, "servidor.json")));
             string raiz = Path.Combine(site, "arquivos");
             List<object[]> arquivos = new List<object[]>();
             DateTime gerado = DateTime.MinValue;
@@ -97,12 +91,13 @@ namespace DravaVex.Stubs
                 File.Move(tmp, pacote);
             }
             Dictionary<string, object> l = (Dictionary<string, object>)ajustes["launcher"];
-            string exe = Path.Combine(site, Convert.ToString(l["arquivo"]));
+            launcher = Convert.ToString(l["arquivo"]);
+            string exe = Path.Combine(site, launcher);
             return new Dictionary<string, object>
             {
                 { "versao", versao },
                 { "gerado", gerado.ToString("yyyy-MM-dd HH:mm") },
-                { "launcher", new Dictionary<string, object> { { "versao", l["versao"] }, { "arquivo", l["arquivo"] }, { "sha256", File.Exists(exe) ? Hash(exe) : "" } } },
+                { "launcher", new Dictionary<string, object> { { "versao", l["versao"] }, { "arquivo", launcher }, { "sha256", File.Exists(exe) ? Hash(exe) : "" } } },
                 { "pacote", new Dictionary<string, object> { { "arquivo", Path.GetFileName(pacote) }, { "tamanho", new FileInfo(pacote).Length }, { "sha256", Hash(pacote) } } },
                 { "preservar", ajustes["preservar"] },
                 { "arquivos", arquivos },
