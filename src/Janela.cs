@@ -423,8 +423,7 @@ namespace DravaVex
         void AjustarEnderecoJogo()
         {
             if (cfg.EnderecoJogo == "") return;
-            string[] listas = { "data\\share\\loginlist.csv", "data\\share\\channellist.csv" };
-            foreach (string caminho in listas)
+            foreach (string caminho in ListasDeServidor)
             {
                 string p = Path.Combine(cfg.Pasta, caminho);
                 if (!File.Exists(p)) continue;
