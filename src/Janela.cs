@@ -158,7 +158,7 @@ namespace DravaVex
         }
         void Barra(double f)
         {
-            UI(delegate { barra.Value = Math.Max(0, Math.Min(1000, (int)(f * 1000))); });
+            UI(delegate { barra.Value = Math.Max(0, Math.Min(barra.Maximum, (int)(f * barra.Maximum))); });
         }
         string logTeste;
         string ultimoStatus = "";
