@@ -595,8 +595,7 @@ namespace DravaVex
                         try
                         {
                             p.WaitForExit();
-                            int codigo = p.ExitCode;
-                            string msg = ProtecaoTela.DepoisDoJogo(pastaJogo, usada, codigo, DateTime.Now - inicio);
+                            string msg = ProtecaoTela.DepoisDoJogo(pastaJogo, usada, p.ExitCode, DateTime.Now - inicio);
                             if (msg != null)
                                 BeginInvoke(new Action(delegate
                                 {
